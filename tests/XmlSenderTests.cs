@@ -19,11 +19,12 @@ namespace Tests
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            Url = $"http://127.0.0.1:{port}/";
             probe.Stop();
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "TokenServer.dll"));
-            start.ArgumentList.Add(new Uri(Url).Port.ToString());
+            start.ArgumentList.Add(port.ToString());
             start.ArgumentList.Add(AtmKey);
             Server = Process.Start(start);
             Assert.StartsWith("Listening", Server.StandardOutput.ReadLine());
