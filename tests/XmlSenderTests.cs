@@ -49,14 +49,14 @@ namespace Tests
         [Fact]
         public void PostsRequestAndLogsDecryptedToken()
         {
-            var dir = RequestDir("token", "<exchangeTokenRequest><funcCode>ATM01</funcCode></exchangeTokenRequest>");
+            var dir = RequestDir("token", "<exchangeTokenRequest><funcCode>ATM-Köln-01</funcCode></exchangeTokenRequest>");
             var output = Directory.CreateTempSubdirectory().FullName;
 
             var (_, log) = DecryptTests.Run("XmlSender", server.Url, dir, "token", "t", output, TokenServerFixture.AtmKey);
 
             var issued = server.Server.StandardOutput.ReadLine().Split(' ');
             var response = XDocument.Load(Path.Combine(output, "token_Response.xml")).Root;
-            Assert.Equal(new[] { "ATM01", issued[1], issued[0],
+            Assert.Equal(new[] { "ATM-Köln-01", issued[1], issued[0],
                 response.Element("tokenValidityFrom").Value, response.Element("tokenValidityTo").Value }, log);
         }
 

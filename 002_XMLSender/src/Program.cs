@@ -157,7 +157,7 @@ namespace XMLSender
         public static string postXMLData(string destinationUrl, string requestXml)
         {
 	        var request = (HttpWebRequest)WebRequest.Create(destinationUrl);
-	        var bytes = System.Text.Encoding.ASCII.GetBytes(requestXml);
+	        var bytes = System.Text.Encoding.UTF8.GetBytes(requestXml);
 	        request.ContentType = "application/xml; encoding='utf-8'";
 	        request.ContentLength = bytes.Length;
 	        request.Method = "POST";
