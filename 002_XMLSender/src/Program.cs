@@ -164,8 +164,8 @@ namespace XMLSender
 	        var requestStream = request.GetRequestStream();
 	        requestStream.Write(bytes, 0, bytes.Length);
 	        requestStream.Close();
-	        var response = (HttpWebResponse)request.GetResponse();
-	        if (response.StatusCode == HttpStatusCode.OK)
+	        using var response = (HttpWebResponse)request.GetResponse();
+	        if ((int)response.StatusCode / 100 == 2)
 	        {
 		        var responseStream = response.GetResponseStream();
 		        string responseStr = new StreamReader(responseStream).ReadToEnd();
