@@ -20,8 +20,7 @@ namespace XMLSender
             }
 
             string strtemp = args[0];
-            string key;
-            key = key = args[1];
+            string key = args[1];
             try
             {
                 Encoding m_encoder = Encoding.Default;
