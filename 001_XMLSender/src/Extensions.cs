@@ -16,8 +16,8 @@ namespace XMLSender
                 return false;
             }
 
-            var parent = nodes.Item(0);
-            str = parent.InnerText;
+            var node = nodes.Item(0);
+            str = node.InnerText;
             return true;
         }
 

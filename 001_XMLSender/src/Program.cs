@@ -19,15 +19,15 @@ namespace XMLSender
                 return -1;
             }
 
-            string strtemp = args[0];
+            string cipherText = args[0];
             string key = args[1];
             try
             {
-                Encoding m_encoder = Encoding.Default;
+                Encoding encoding = Encoding.Default;
 
-                byte[] xmlKeyByte = m_encoder.GetBytes(key);
-                byte[] PassByte = m_encoder.GetBytes(key);
-                string content = Decrypt(strtemp, xmlKeyByte, PassByte);
+                byte[] keyBytes = encoding.GetBytes(key);
+                byte[] ivBytes = encoding.GetBytes(key);
+                string content = Decrypt(cipherText, keyBytes, ivBytes);
                 logBuilder.AppendLine("OK");
                 logBuilder.AppendLine(content);
             }
@@ -45,18 +45,18 @@ namespace XMLSender
         private static string Decrypt(string s, byte[] key, byte[] IV)
         {
             string result;
-            var code = new AesManaged();
-            code.Mode = CipherMode.ECB;
-            code.Padding = PaddingMode.PKCS7;
+            var aes = new AesManaged();
+            aes.Mode = CipherMode.ECB;
+            aes.Padding = PaddingMode.PKCS7;
             //用于将byte字符串转换成原文
             using (MemoryStream mStream = new MemoryStream(Convert.FromBase64String(s)))
-            using (ICryptoTransform cTransform = code.CreateDecryptor(key, IV))
+            using (ICryptoTransform cTransform = aes.CreateDecryptor(key, IV))
             using (CryptoStream cStream = new CryptoStream(mStream, cTransform, CryptoStreamMode.Read))
             using (StreamReader sReader = new StreamReader(cStream))
             {
                 result = sReader.ReadToEnd();
             }
-            code.Clear();
+            aes.Clear();
             return result;
         }
     }
