@@ -18,7 +18,7 @@ namespace XMLSender
                 return false;
             }
             XmlNode node = list.Item(0);
-            str = (node.InnerText);
+            str = node.InnerText;
             return true;
         }
         public static string ConvertToString(this XmlDocument xmlDoc)
@@ -41,7 +41,7 @@ namespace XMLSender
             for (int i = 0; i < hex.Length >> 1; ++i)
             {
                 var str = hex.Substring(i * 2, 2);
-                arr[i] = (byte)((byte.Parse(str, NumberStyles.HexNumber, CultureInfo.InvariantCulture)));
+                arr[i] = byte.Parse(str, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
             }
             return arr;
         }

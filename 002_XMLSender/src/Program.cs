@@ -168,8 +168,7 @@ namespace XMLSender
 	        if ((int)response.StatusCode / 100 == 2)
 	        {
 		        var responseStream = response.GetResponseStream();
-		        string responseStr = new StreamReader(responseStream).ReadToEnd();
-		        return responseStr;
+		        return new StreamReader(responseStream).ReadToEnd();
 	        }
 	        return null;
         }
