@@ -52,18 +52,18 @@ namespace XMLSender
 
             try
             {
-                XmlDocument child = new XmlDocument();
-                child.Load(file);
-                var requestXml = child.ConvertToString();
+                XmlDocument doc = new XmlDocument();
+                doc.Load(file);
+                var requestXml = doc.ConvertToString();
 
                 var responseXml = postXMLData(url, requestXml);
 
-                child = new XmlDocument();
-                child.LoadXml(responseXml);
+                doc = new XmlDocument();
+                doc.LoadXml(responseXml);
 
                 if (saveXmlFile)
                 {
-                    child.Save(string.Format("{0}{1}", outputPath, outputFname));
+                    doc.Save(string.Format("{0}{1}", outputPath, outputFname));
                 }
 
                 string funcCode;
@@ -72,10 +72,10 @@ namespace XMLSender
                 string tokenValidityFrom;
                 string tokenValidityTo;
 
-                if (child.GetValueString("funcCode", out funcCode)) sb.AppendLine(funcCode);
+                if (doc.GetValueString("funcCode", out funcCode)) sb.AppendLine(funcCode);
 
                 // 要求した暗号化方法(下記では、"AES/ECB/PKC5Padding "で実施の場合)
-                if (child.GetValueString("encodedExchangeToken", out encodedExchangeToken))
+                if (doc.GetValueString("encodedExchangeToken", out encodedExchangeToken))
                 {
                     var enc = System.Text.Encoding.Default;
                     byte[] key = enc.GetBytes(atmkey);
@@ -84,13 +84,13 @@ namespace XMLSender
                     sb.AppendLine(decodedToken);
                 }
 
-                if (child.GetValueString("transactionId", out transactionId)) sb.AppendLine(transactionId);
+                if (doc.GetValueString("transactionId", out transactionId)) sb.AppendLine(transactionId);
 
-                if (child.GetValueString("tokenValidityFrom", out tokenValidityFrom)) sb.AppendLine(tokenValidityFrom);
+                if (doc.GetValueString("tokenValidityFrom", out tokenValidityFrom)) sb.AppendLine(tokenValidityFrom);
 
-                if (child.GetValueString("tokenValidityTo", out tokenValidityTo)) sb.AppendLine(tokenValidityTo);
+                if (doc.GetValueString("tokenValidityTo", out tokenValidityTo)) sb.AppendLine(tokenValidityTo);
 
-                XmlNodeList validationMessagesNode = child.GetElementsByTagName("schemaValidationMessages");
+                XmlNodeList validationMessagesNode = doc.GetElementsByTagName("schemaValidationMessages");
                 if (validationMessagesNode.Count > 0)
                 {
                     XmlNode messagesNode = validationMessagesNode.Item(0);
@@ -117,20 +117,20 @@ namespace XMLSender
                     {
                         String errorXml = reader.ReadToEnd();
 
-                        var child = new XmlDocument();
-                        child.LoadXml(errorXml);
+                        var doc = new XmlDocument();
+                        doc.LoadXml(errorXml);
 
                         if (saveXmlFile)
                         {
-                            child.Save(string.Format("{0}{1}", outputPath, outputFname));
+                            doc.Save(string.Format("{0}{1}", outputPath, outputFname));
                         }
 
                         string funcCode;
                         string errorCode;
-                        if (child.GetValueString("funcCode", out funcCode)) sb.AppendLine(funcCode);
-                        if (child.GetValueString("errorCode", out errorCode)) sb.AppendLine(errorCode);
+                        if (doc.GetValueString("funcCode", out funcCode)) sb.AppendLine(funcCode);
+                        if (doc.GetValueString("errorCode", out errorCode)) sb.AppendLine(errorCode);
 
-                        XmlNodeList validationMessagesNode = child.GetElementsByTagName("schemaValidationMessages");
+                        XmlNodeList validationMessagesNode = doc.GetElementsByTagName("schemaValidationMessages");
                         if (validationMessagesNode.Count > 0)
                         {
                             XmlNode messagesNode = validationMessagesNode.Item(0);
@@ -176,17 +176,17 @@ namespace XMLSender
         static string Decrypt(string s, byte[] key, byte[] IV)
         {
             string decrypted;
-            AesManaged rm = new AesManaged();
-            rm.Mode = CipherMode.ECB;
-            rm.Padding = PaddingMode.PKCS7;
+            AesManaged aes = new AesManaged();
+            aes.Mode = CipherMode.ECB;
+            aes.Padding = PaddingMode.PKCS7;
             using (MemoryStream ms = new MemoryStream(Convert.FromBase64String(s)))
-            using (ICryptoTransform decryptor = rm.CreateDecryptor(key, IV))
+            using (ICryptoTransform decryptor = aes.CreateDecryptor(key, IV))
             using (CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
             using (StreamReader sr = new StreamReader(cs))
             {
                 decrypted = sr.ReadToEnd();
             }
-            rm.Clear();
+            aes.Clear();
             return decrypted;
         }
     }
